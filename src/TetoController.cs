@@ -2,12 +2,10 @@ using R2API;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.SceneManagement;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
-using Random = UnityEngine.Random;
 
 namespace TetoRailgunner
 {

@@ -1,13 +1,7 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
-using EntityStates;
-using EntityStates.Huntress;
 using R2API;
 using RoR2;
-using RoR2.ContentManagement;
-using RoR2.Projectile;
-using RoR2.Skills;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,101 @@
+// Stand-in for the game's own types (namespace RoR2) that the plug-in uses: skins and their
+// params, the character model, its locator and skin controller, the survivor catalog, the
+// language table and the event the game fires once its catalogs are loaded.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace RoR2
+{
+    public class SkinDef : ScriptableObject
+    {
+        public string nameToken;
+        public Sprite icon;
+        public GameObject rootObject;
+        public SkinDef[] baseSkins;
+        public SkinDefParams skinDefParams;
+        public AssetReferenceT<SkinDefParams> skinDefParamsAddress;
+    }
+
+    public class SkinDefParams : ScriptableObject
+    {
+        public CharacterModel.RendererInfo[] rendererInfos;
+        public MeshReplacement[] meshReplacements;
+        public GameObjectActivation[] gameObjectActivations;
+        public ProjectileGhostReplacement[] projectileGhostReplacements;
+        public MinionSkinReplacement[] minionSkinReplacements;
+
+        public struct MeshReplacement
+        {
+            public Renderer renderer;
+            public Mesh mesh;
+            public AssetReferenceT<Mesh> meshAddress;
+        }
+
+        public struct GameObjectActivation
+        {
+            public GameObject gameObject;
+            public bool shouldActivate;
+        }
+
+        public struct ProjectileGhostReplacement
+        {
+        }
+
+        public struct MinionSkinReplacement
+        {
+        }
+    }
+
+    public class CharacterModel : MonoBehaviour
+    {
+        public RendererInfo[] baseRendererInfos;
+
+        public struct RendererInfo
+        {
+            public Renderer renderer;
+            public Material defaultMaterial;
+            public AssetReferenceT<Material> defaultMaterialAddress;
+        }
+    }
+
+    public class ModelLocator : MonoBehaviour
+    {
+        public Transform modelTransform;
+    }
+
+    public class ModelSkinController : MonoBehaviour
+    {
+        public SkinDef[] skins;
+        public int currentSkinIndex;
+    }
+
+    public class SurvivorDef : ScriptableObject
+    {
+        public GameObject bodyPrefab;
+        public GameObject displayPrefab;
+    }
+
+    public static class SurvivorCatalog
+    {
+        internal static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
+
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => survivorDefs.FirstOrDefault(s => s.bodyPrefab == body);
+    }
+
+    public static class Language
+    {
+        internal static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
+
+        // A token with no text reads as itself, as the game shows it.
+        public static string GetString(string token) => strings.TryGetValue(token, out var text) ? text : token;
+    }
+
+    public static class RoR2Application
+    {
+        // Fired by the game once its catalogs are loaded.
+        public static Action onLoad;
+    }
+}

@@ -1,11 +1,13 @@
 // Stand-in for the game's own types (namespace RoR2) that the plug-in uses: skins and their
 // params, the character model, its locator and skin controller, the survivor catalog, the
-// language table and the event the game fires once its catalogs are loaded.
+// language table and the event the game fires once its catalogs are loaded. Skins are applied
+// plainly: meshes and materials, by path under the model.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using Object = UnityEngine.Object;
 
 namespace RoR2
 {
@@ -17,6 +19,47 @@ namespace RoR2
         public SkinDef[] baseSkins;
         public SkinDefParams skinDefParams;
         public AssetReferenceT<SkinDefParams> skinDefParamsAddress;
+
+        // Puts each mesh replacement's mesh, and each renderer info's material, on the renderer at
+        // the same path under model; params, meshes and materials may be given by address.
+        public void Apply(GameObject model)
+        {
+            var p = skinDefParams ? skinDefParams : Load(skinDefParamsAddress);
+            foreach (var mr in p.meshReplacements)
+            {
+                if (Find(model, mr.renderer) is SkinnedMeshRenderer smr)
+                    smr.sharedMesh = mr.mesh ? mr.mesh : Load(mr.meshAddress);
+            }
+
+            foreach (var ri in p.rendererInfos)
+            {
+                var r = Find(model, ri.renderer);
+                if (r)
+                    r.sharedMaterial = ri.defaultMaterial ? ri.defaultMaterial : Load(ri.defaultMaterialAddress);
+            }
+        }
+
+        private static T Load<T>(AssetReferenceT<T> address) where T : Object
+        {
+            return address == null ? null : Addressables.LoadAssetAsync<T>(address.RuntimeKey).WaitForCompletion();
+        }
+
+        // The path that r has under its own model (the object holding the CharacterModel) names
+        // the renderer it stands for on every copy of that model.
+        private static Renderer Find(GameObject model, Renderer r)
+        {
+            if (!r)
+                return null;
+
+            var parts = new List<string>();
+            for (var t = r.transform; !t.GetComponent<CharacterModel>(); t = t.parent)
+            {
+                parts.Insert(0, t.name);
+            }
+
+            var found = model.transform.Find(string.Join("/", parts));
+            return found ? found.GetComponent<Renderer>() : null;
+        }
     }
 
     public class SkinDefParams : ScriptableObject
@@ -70,6 +113,12 @@ namespace RoR2
     {
         public SkinDef[] skins;
         public int currentSkinIndex;
+
+        public void ApplySkin(int skinIndex)
+        {
+            currentSkinIndex = skinIndex;
+            skins[skinIndex].Apply(gameObject);
+        }
     }
 
     public class SurvivorDef : ScriptableObject

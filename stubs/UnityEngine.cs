@@ -343,6 +343,22 @@ namespace UnityEngine
         Triangles
     }
 
+    // The engine's part in a frame, as far as the plug-in needs it: LateUpdate on each enabled
+    // MonoBehaviour under root, lowest DefaultExecutionOrder first.
+    public static class Frame
+    {
+        public static void Run(GameObject root)
+        {
+            var behaviours = root.GetComponentsInChildren<MonoBehaviour>(true)
+                                 .Where(b => b.enabled)
+                                 .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0);
+            foreach (var b in behaviours)
+            {
+                b.Send("LateUpdate");
+            }
+        }
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrderAttribute : Attribute
     {

@@ -10,7 +10,7 @@ using UnityEngine.AddressableAssets;
 
 namespace TetoRailgunner
 {
-    [BepInPlugin("com.tellato.tetorailgunner", "TetoRailgunner", "1.0.0")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency("com.bepis.r2api.skins", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api.language", BepInDependency.DependencyFlags.HardDependency)]
     public class TetoRailgunnerPlugin : BaseUnityPlugin

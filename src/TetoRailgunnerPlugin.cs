@@ -67,9 +67,9 @@ namespace TetoRailgunner
             var hair_renderer = (SkinnedMeshRenderer)FindRenderer(model, "mdlRailGunnerMetal");
 
             // these get an empty mesh
-            var emptyMesh = FindRenderer(model, "mdlRailgunBackpackMesh");
-            var emptyLED  = FindRenderer(model, "mdlRailGunBackpackScreen");
-            var emptyLED_2 = FindRenderer(model,
+            var backpackRenderer = FindRenderer(model, "mdlRailgunBackpackMesh");
+            var screenRenderer = FindRenderer(model, "mdlRailGunBackpackScreen");
+            var monitorRenderer = FindRenderer(model,
                                                  Backpack + "/AllBackpackVFX Root/Idle/Monitor, Charging");
 
             // mesh and bind poses and stuff
@@ -78,27 +78,27 @@ namespace TetoRailgunner
             var hairMesh = Assets.ReadSkinnedMesh("teto_hair.hkm", hair_renderer, bindposes);
             // One empty mesh is shared by the backpack mesh and both screens, which makes those
             // renderers draw nothing.
-            var mesh   = new Mesh { name = "tetoEmpty" };
-            var bodyMaterial  = MaterialOf(p, body_renderer);
-            Material bodySkin = Assets.MakeMaterial(bodyMaterial, "matTetoBody",
+            var emptyMesh = new Mesh { name = "tetoEmpty" };
+            var baseMaterial = MaterialOf(p, body_renderer);
+            Material bodyMaterial = Assets.MakeMaterial(baseMaterial, "matTetoBody",
                                                Assets.ReadTexture("teto_body.png", false), false, 0.06f, 10f);
             // The hair reuses the body's material as its template, with an alpha texture and
             // cutout switched on.
-            Material hairSkin = Assets.MakeMaterial(bodyMaterial, "matTetoHair",
+            Material hairMaterial = Assets.MakeMaterial(baseMaterial, "matTetoHair",
                                                Assets.ReadTexture("teto_hair.png", true), true, 0.06f, 10f);
 
             var materials = new Dictionary<Renderer, Material>
             {
-                [body_renderer] = bodySkin,
-                [hair_renderer] = hairSkin
+                [body_renderer] = bodyMaterial,
+                [hair_renderer] = hairMaterial
             };
             var meshes = new Dictionary<Renderer, Mesh>
             {
                 [body_renderer]   = bodyMesh,
                 [hair_renderer] = hairMesh,
-                [emptyMesh]       = mesh,
-                [emptyLED]        = mesh,
-                [emptyLED_2]      = mesh
+                [backpackRenderer] = emptyMesh,
+                [screenRenderer] = emptyMesh,
+                [monitorRenderer] = emptyMesh
             };
 
             // the skin params point at renderers of another copy of the model,
@@ -208,10 +208,10 @@ namespace TetoRailgunner
             RoR2Application.onLoad += () =>
             {
                 GameObject display = SurvivorCatalog.FindSurvivorDefFromBody(body)?.displayPrefab;
-                CharacterModel ghostModel = display
+                CharacterModel displayModel = display
                     ? display.GetComponentInChildren<CharacterModel>(true) : null;
-                if (ghostModel && !ghostModel.GetComponent<TetoController>())
-                    ghostModel.gameObject.AddComponent<TetoController>();
+                if (displayModel && !displayModel.GetComponent<TetoController>())
+                    displayModel.gameObject.AddComponent<TetoController>();
             };
 
             Logger.LogInfo("Added Kasane Teto skin to Railgunner");

@@ -16,9 +16,8 @@ namespace TetoRailgunner
     {
         private static Stream Open(string name)
         {
-            // A null result means no resource with this exact manifest name, which includes the
-            // assembly's default namespace prefix, so it is turned into an exception carrying the
-            // name.
+            // A null result means no resource with this exact manifest name, so it is turned into
+            // an exception carrying the name.
             var stream = typeof(Assets).Assembly
                                         .GetManifestResourceStream(name);
             if (stream == null)
@@ -30,7 +29,7 @@ namespace TetoRailgunner
         // bone name -> bind pose
         public static Dictionary<string, Matrix4x4> ReadBindposes(string name)
         {
-            const int FLOAT_SIZE = 4; // row length of the matrix
+            const int ROW_LENGTH = 4; // floats in a row of the matrix
             const int MATRIX_SIZE = 16; // number of floats in the matrix
             using BinaryReader r = new BinaryReader(Open(name));
             var bindposes = new Dictionary<string, Matrix4x4>();
@@ -45,7 +44,7 @@ namespace TetoRailgunner
                 for(int v = 0; v < MATRIX_SIZE; v++)
                 {
                     // Floats fill the matrix row by row: v = 6 lands at row 1, column 2.
-                    m[v / FLOAT_SIZE, v % FLOAT_SIZE] = r.ReadSingle();
+                    m[v / ROW_LENGTH, v % ROW_LENGTH] = r.ReadSingle();
                 }
 
                 bindposes[bone] = m;
@@ -165,8 +164,7 @@ namespace TetoRailgunner
             }
 
             // new mesh from the temp vertex, normal, uv, and index arrays
-            var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(name) };
-            Mesh m = mesh;
+            var m = new Mesh { name = Path.GetFileNameWithoutExtension(name) };
 
             // force 32-bit indices for large meshes
             if (vertCount > UInt16.MaxValue)
@@ -226,8 +224,7 @@ namespace TetoRailgunner
                                              float exponent)
         {
             // Copying the template keeps its shader and every property not overridden below.
-            var mat = new Material(template) { name = name };
-            Material m = mat;
+            var m = new Material(template) { name = name };
 
             m.SetTexture("_MainTex", tex);
             m.SetColor("_Color", Color.white);
